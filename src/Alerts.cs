@@ -151,6 +151,32 @@ namespace GhostBuster
         }
 
         /// <summary>
+        /// A player using the name of an allowed player or of a saved ghost on another account.
+        /// The caller limits it to once per name per record.
+        /// </summary>
+        internal static void Impersonation(GhostRecord r, string whom)
+        {
+            string msg = r.GhostId + " " + r.Name + " uses the name of " + whom + " on another account"
+                + (r.PlatformId != null ? " platform=" + r.PlatformId : "");
+            WriteLog(msg);
+            GhostBusterMod.Log.Warning(msg);
+            Toast("Impersonation", r.Name + " uses the name of " + whom + " but is on another account.", NotificationType.Warning, 5f);
+        }
+
+        /// <summary>
+        /// A player id that has been in the lobby with no body for more than the given seconds.
+        /// The caller limits it to once per stretch.
+        /// </summary>
+        internal static void NoBody(byte id, string platformId, int seconds)
+        {
+            string msg = "Player id " + id + (platformId != null ? " platform=" + platformId : "")
+                + " has been in the lobby with no body for over " + seconds + " s";
+            WriteLog(msg);
+            GhostBusterMod.Log.Warning(msg);
+            Toast("Player with no body", msg, NotificationType.Warning, 4f);
+        }
+
+        /// <summary>
         /// Joins every saved name except the current one. Names ["a", "b"] with current "b" gives
         /// "a", and if nothing is left it returns "?".
         /// </summary>

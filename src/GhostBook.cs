@@ -88,6 +88,15 @@ internal static class GhostBook
         return list;
     }
 
+    /// <summary>The saved ghost that has used this name on another account than this one, or null.</summary>
+    internal static SavedGhost FindByNameOtherAccount(string name, string platformId)
+    {
+        name = Clean(name);
+        foreach (var g in _byPlatform.Values)
+            if (g.PlatformId != platformId && g.Names.Contains(name)) return g;
+        return null;
+    }
+
     internal static bool Save(string platformId, string name)
     {
         if (string.IsNullOrEmpty(platformId)) return false;

@@ -8,6 +8,8 @@ using UnityEngine;
 
 #pragma warning disable CA1416
 
+[assembly: MelonInfo(typeof(GhostBuster.GhostBusterMod), "GhostBuster", GhostBuster.GhostBusterMod.Version, "GhostBuster")]
+
 namespace GhostBuster;
 
 /// <summary>
@@ -55,6 +57,7 @@ public sealed class GhostBusterMod : MelonMod
     public override void OnSceneWasInitialized(int buildIndex, string sceneName)
     {
         DebugLog.Info("Scene initialized: " + sceneName + " (" + buildIndex + ")");
+        GhostState.SceneChangedAt = Time.realtimeSinceStartup;
         // Retry building the menu right away after a scene load.
         if (!GhostMenu.Built)
             _nextMenuTry = 0f;

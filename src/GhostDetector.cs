@@ -394,6 +394,7 @@ internal static class GhostDetector
             rec.Friend = Settings.IsFriend(name, rec.PlatformId);
             GhostState.Dirty = true;
             if (rec.Known) GhostBook.Touch(rec.PlatformId, name);
+            GhostHistory.OnSeen(rec);
             CheckImpersonation(rec);
         }
 
@@ -440,7 +441,7 @@ internal static class GhostDetector
 
         bool mirroring = false, poseAway = false, bodyAbove = false, bodyBelow = false, poseBad = false;
         string poseWhy = null;
-        var lastOut = Vector3.zero, lastBelow = Vector3.zero;
+        Vector3 lastOut = Vector3.zero, lastBelow = Vector3.zero;
         // Below-the-map results count only when the heuristic is on, the scene warm-up has passed,
         // and this player has been seen for more than eight seconds.
         bool checkBelow = useDeep && warm && (now - rec.FirstSeenAt) > HeuristicWarmup;

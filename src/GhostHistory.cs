@@ -41,6 +41,13 @@ namespace GhostBuster
         public List<string> Names = new List<string>();
     }
 
+    internal enum HistoryState
+    {
+        Invisible,
+        Visible,
+        Left
+    }
+
     internal static class GhostHistory
     {
         /// <summary>
