@@ -37,7 +37,7 @@ namespace GhostBuster
         /// </summary>
         internal static void Update(float now)
         {
-            if (!Settings.Beacons.Value)
+            if (!Settings.Beacons.Value || !Settings.Enabled.Value)
             {
                 HideAll();
                 return;

@@ -147,8 +147,8 @@ namespace GhostBuster
             string text;
             // Player counts are shown only inside a Fusion lobby, while the history and saved
             // totals are always appended.
-            if (!GhostState.FusionPresent) text = "LabFusion not found.";
-            else if (!GhostState.InServer) text = "Not in a Fusion lobby.";
+            if (!GhostState.FusionPresent) text = "LabFusion not found. ";
+            else if (!GhostState.InServer) text = "Not in a Fusion lobby. ";
             else text = GhostState.Scanned + " players scanned, " + GhostState.HiddenCount() + " invisible now. ";
             text += GhostHistory.Count + " in history, " + GhostBook.Count + " saved.";
             Alerts.Toast("GhostBuster", text, NotificationType.Information, 4f);

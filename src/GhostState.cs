@@ -95,11 +95,11 @@ namespace GhostBuster
         public string MethodText()
         {
             string s = "";
-            if (PoseSpoof) s += "pose-spoof ";
-            if (MetaInvisible) s += "WristHub-tag ";
-            if (Underworld) s += "out-of-bounds(" + (OobWhy ?? "?") + ") ";
-            if (IsTest) s += "test ";
-            return s.Length == 0 ? "none" : s.Trim().Replace(" ", " + ");
+            if (PoseSpoof) s += " + pose-spoof";
+            if (MetaInvisible) s += " + WristHub-tag";
+            if (Underworld) s += " + out-of-bounds(" + (OobWhy ?? "?") + ")";
+            if (IsTest) s += " + test";
+            return s.Length == 0 ? "none" : s.Substring(3);
         }
 
         /// <summary>

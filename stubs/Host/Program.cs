@@ -84,14 +84,14 @@ internal static class Program
             case "turn": Turn(Num(w[1])); break;
             case "level": _level++; _mod.OnSceneWasInitialized(_level, string.Join(" ", w.Skip(1))); break;
             case "wait": for (int i = (int)Math.Round(Num(w[1]) / FrameSeconds); i > 0; i--) Frame(); return;
-            case "menu": ShowPage(); return;
-            case "open": Menu.OpenPage(((PageLinkElement)Find(w)).LinkedPage); ShowPage(); return;
-            case "back": Menu.OpenPage(Menu.CurrentPage.Parent ?? Page.Root); ShowPage(); return;
+            case "menu": ShowPage(); break;
+            case "open": Menu.OpenPage(((PageLinkElement)Find(w)).LinkedPage); ShowPage(); break;
+            case "back": Menu.OpenPage(Menu.CurrentPage.Parent ?? Page.Root); ShowPage(); break;
             case "press": ((FunctionElement)Find(w)).OnElementSelected(); break;
             case "flip": var b = (BoolElement)Find(w); b.SetValue(!b.Value); break;
             case "set": ((FloatElement)Find(w.Take(w.Length - 1).ToArray())).SetValue(Num(w[w.Length - 1])); break;
-            case "world": ShowWorld(); return;
-            case "tags": ShowTags(); return;
+            case "world": ShowWorld(); break;
+            case "tags": ShowTags(); break;
             default: Console.WriteLine("[host] unknown command '" + w[0] + "' (see README.md for the commands)"); return;
         }
         Frame();
