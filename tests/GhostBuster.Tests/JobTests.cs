@@ -142,7 +142,7 @@ public class JobTests
     public void Where_they_are_estimate_from_moving_props_beacons_and_teleport()
     {
         using var h = new HostRun();
-        var o = h.Play(With(BobHides, new[] { "prop 1 4 10 1 10", "prop 2 4 40 1 40", "wait 1", "prop 1 4 11 1 10", "wait 1", "world" },
+        var o = h.Play(With(BobHides, new[] { "prop 1 4 10 1 10", "prop 2 4 40 1 40", "prop 3 4 41 1 40", "wait 1", "prop 1 4 11 1 10", "wait 0.4", "world" },
             BobsPage, new[] { "press Go to marker" }));
         var world = HostRun.After(o, "world");
         Assert.Contains("GhostBuster_Beacon at (2.00, 1.00, 2.00)", world);        // last seen (leaked: red)
