@@ -386,8 +386,8 @@ internal static class GhostDetector
         // 2) name - re-cleaned every scan, so a name that becomes usable later is
         // picked up
         string name = SafeName(np, id);
-        // Friend status, the saved-name touch and impersonation are re-evaluated only when the
-        // cleaned name changes.
+        // Friend status, the saved-name touch, the history's names and impersonation are
+        // re-evaluated only when the cleaned name changes.
         if (name != rec.Name)
         {
             rec.Name = name;
@@ -399,7 +399,7 @@ internal static class GhostDetector
         }
 
         // Runs once per record, on the first scan where the platform ID can be read. The
-        // saved-ghost lookup, the known-join event and the history entry happen only here.
+        // saved-ghost lookup and the known-join event happen only here.
         if (rec.PlatformId == null && plat != null)
         {
             rec.PlatformId = plat;

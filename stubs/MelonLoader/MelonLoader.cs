@@ -17,13 +17,11 @@ namespace MelonLoader
             SystemType = type;
             Name = name;
             Version = version;
-            Author = author;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
-        public string Author { get; }
     }
 
     public abstract class MelonMod
@@ -113,7 +111,7 @@ namespace MelonLoader
         /// <summary>A value saved in MelonPreferences.cfg wins over the default.</summary>
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name, string description)
         {
-            var e = new MelonPreferences_Entry<T>(identifier, default_value, display_name, description);
+            var e = new MelonPreferences_Entry<T>(identifier, default_value);
             string saved = MelonPreferences.SavedText(Identifier, identifier);
             if (saved != null && e.TryParse(saved, out T v)) e.Value = v;
             Entries.Add(e);
@@ -126,19 +124,15 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; protected set; }
-        public string DisplayName { get; protected set; }
-        public string Description { get; protected set; }
         internal abstract string Text();
     }
 
     public sealed class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
-        internal MelonPreferences_Entry(string identifier, T value, string displayName, string description)
+        internal MelonPreferences_Entry(string identifier, T value)
         {
             Identifier = identifier;
             Value = value;
-            DisplayName = displayName;
-            Description = description;
         }
 
         public T Value { get; set; }

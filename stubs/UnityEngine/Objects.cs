@@ -46,7 +46,7 @@ namespace UnityEngine
         public override int GetHashCode() => base.GetHashCode();
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cylinder }
 
     public sealed class GameObject : Object
     {
@@ -177,7 +177,6 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => _colors[property] = value;
         public Color GetColor(string property) => _colors.TryGetValue(property, out var c) ? c : Color.white;
         public void SetInt(string property, int value) => _ints[property] = value;
-        public int GetInt(string property) => _ints.TryGetValue(property, out var v) ? v : 0;
     }
 
     public class Renderer : Component
@@ -255,5 +254,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
