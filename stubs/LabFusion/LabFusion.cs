@@ -44,7 +44,7 @@ namespace LabFusion.Player
 
         public byte SmallID { get; }
         /// <summary>The account id on the platform; 0 until it has arrived.</summary>
-        public ulong PlatformID { get; set; }
+        public ulong PlatformID { get; }
         public bool IsMe { get; }
         public bool IsValid => true;
         public PlayerMetadata Metadata { get; } = new PlayerMetadata();

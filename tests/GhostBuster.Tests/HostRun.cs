@@ -13,7 +13,6 @@ namespace GhostBuster.Tests;
 public sealed class HostRun : IDisposable
 {
     public string Dir { get; } = Path.Combine(Path.GetTempPath(), "ghostbuster-tests", Guid.NewGuid().ToString("N"));
-    public string Output { get; private set; } = "";
 
     public HostRun() => Directory.CreateDirectory(Data);
 
@@ -36,7 +35,6 @@ public sealed class HostRun : IDisposable
         p.StandardInput.Close();
         string output = p.StandardOutput.ReadToEnd();
         Assert.True(p.WaitForExit(60000), "the host did not end");
-        Output += output;
         return output;
     }
 
