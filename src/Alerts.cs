@@ -403,6 +403,10 @@ namespace GhostBuster
                 {
                     text += (done > 0 ? " | " : "") + r.Name + ": no position";
                     done++;
+                    if (done >= 4)
+                    {
+                        break;
+                    }
                     continue;
                 }
                 Vector3 d = pos - head.position;

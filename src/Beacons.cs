@@ -17,6 +17,7 @@ namespace GhostBuster
             /// </summary>
             public GameObject Root;
             public Transform Orb;
+            public Color Color;
         }
 
         private static readonly Dictionary<int, Marker> _markers = new Dictionary<int, Marker>();
@@ -94,10 +95,11 @@ namespace GhostBuster
         {
             Marker m;
             // A destroyed Unity object compares equal to null, so a marker whose Root is gone is
-            // rebuilt.
-            if (!_markers.TryGetValue(key, out m) || m.Root == null)
+            // rebuilt, and so is one whose colour changed (a sighting that became a leak).
+            if (!_markers.TryGetValue(key, out m) || m.Root == null || !m.Color.Equals(color))
             {
-                // Color and radius are applied only when the marker is created.
+                // Color is applied only when the marker is created.
+                Destroy(key);
                 m = Create(color, orbRadius);
                 if (m == null)
                 {
@@ -124,7 +126,7 @@ namespace GhostBuster
         {
             try
             {
-                Marker m = new Marker();
+                Marker m = new Marker { Color = color };
                 m.Root = new GameObject("GhostBuster_Beacon");
                 // Vertical pillar so it is visible from across a room.
                 GameObject pillar = Prim(PrimitiveType.Cylinder, m.Root.transform,

@@ -98,10 +98,11 @@ internal static class GhostDetector
     private static Vector3 _phys;
     /// <summary>
     /// Reused buffers, cleared at the start of each use. _seen holds the small IDs scanned in this
-    /// pass and is read again by CheckBodyless.
+    /// pass, and _rigged those of them with a rig, which CheckBodyless reads.
     /// </summary>
     private static readonly List<NetworkPlayer> _players = new List<NetworkPlayer>(32);
     private static readonly HashSet<byte> _seen = new HashSet<byte>();
+    private static readonly HashSet<byte> _rigged = new HashSet<byte>();
     private static readonly List<byte> _gone = new List<byte>();
     /// <summary>
     /// CollectPositions writes at most two network positions here. Its count can reach three
@@ -227,6 +228,7 @@ internal static class GhostDetector
             if (p != null) _players.Add(p);
 
         _seen.Clear();
+        _rigged.Clear();
         int scanned = 0;
 
         // Tolerance is floored at 0.05 and the hold at 0, so a zero or negative setting can
@@ -276,7 +278,7 @@ internal static class GhostDetector
         for (int i = 0; i < _gone.Count; i++) GhostState.RemoveRecord(_gone[i]);
 
         // Must follow the player loop, because it treats every small ID missing from this scan's
-        // _seen as having no body.
+        // _rigged as having no body.
         try { CheckBodyless(now); }
         catch (Exception e) when (!IsApiMismatch(e)) { DebugLog.Error("CheckBodyless", e); }
 
@@ -355,6 +357,7 @@ internal static class GhostDetector
         // Marked as seen before any other step, so an exception later in this method does not
         // cause the record to be removed as gone.
         _seen.Add(id);
+        if (np.HasRig) _rigged.Add(id);
 
         // 1) read the platform ID, without ever throwing. A small ID that now
         // belongs to a different platform ID starts a fresh record.
@@ -560,14 +563,14 @@ internal static class GhostDetector
     // every valid player ID that has no scanned body this scan
     private static void CheckBodyless(float now)
     {
-        // Relies on _seen from the scan that just ran: a valid remote ID missing from it has no
+        // Relies on _rigged from the scan that just ran: a valid remote ID missing from it has no
         // scanned body.
         _bodylessNow.Clear();
         foreach (var pid in PlayerIDManager.PlayerIDs)
         {
             if (pid == null || pid.IsMe || !pid.IsValid) continue;
             byte id = pid.SmallID;
-            if (_seen.Contains(id)) continue;   // has a rigged body - fine
+            if (_rigged.Contains(id)) continue;   // has a rigged body - fine
             _bodylessNow.Add(id);
 
             // The first bodyless scan only records the start time. For example, first missed at

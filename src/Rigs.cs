@@ -56,11 +56,12 @@ namespace GhostBuster
 
         /// <summary>
         /// Every outline holds the old material, so all are destroyed before the material is
-        /// dropped; the next Draw creates fresh ones and GetMaterial reads RigThroughWalls again.
+        /// destroyed; the next Draw creates fresh ones and GetMaterial reads RigThroughWalls again.
         /// </summary>
         internal static void ResetMaterial()
         {
             RemoveAll();
+            if (_mat != null) UnityEngine.Object.Destroy(_mat);
             _mat = null;
             _matAttempts = 0;
         }

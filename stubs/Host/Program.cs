@@ -76,6 +76,7 @@ internal static class Program
             case "join": Join(Byte(w[1]), w[2], w.Length > 3 ? ulong.Parse(w[3]) : 0); break;
             case "nobody": NoBody(Byte(w[1]), w.Length > 2 ? ulong.Parse(w[2]) : 0); break;
             case "leave": Leave(Byte(w[1])); break;
+            case "unrig": Unrig(Remotes[Byte(w[1])].Body); break;
             case "rename": Remotes[Byte(w[1])].Body.Username = Remotes[Byte(w[1])].Tag.Username = string.Join(" ", w.Skip(2)); break;
             case "pelvis": Pelvis(Remotes[Byte(w[1])], Vec(w, 2)); break;
             case "tag": Tag(Remotes[Byte(w[1])].Id, string.Join(" ", w.Skip(2))); break;
@@ -156,9 +157,16 @@ internal static class Program
     private static void DropBody(Remote r)
     {
         NetworkPlayer.Players.Remove(r.Body);
-        UnityEngine.Object.Destroy(r.Body.RigSkeleton.PhysicsPelvis.gameObject);
-        foreach (var t in r.Body.RigSkeleton.TrackedPoints) UnityEngine.Object.Destroy(t.gameObject);
+        if (r.Body.HasRig) Unrig(r.Body);
         r.Body = null;
+    }
+
+    /// <summary>The avatar rig goes; the network player stays, as while its avatar loads.</summary>
+    private static void Unrig(NetworkPlayer body)
+    {
+        UnityEngine.Object.Destroy(body.RigSkeleton.PhysicsPelvis.gameObject);
+        foreach (var t in body.RigSkeleton.TrackedPoints) UnityEngine.Object.Destroy(t.gameObject);
+        body.RigSkeleton = null;
     }
 
     /// <summary>The network pose and the physical pelvis; head and hands follow at body-like offsets.</summary>

@@ -99,9 +99,10 @@ public class JobTests
     public void Bodyless_player_is_reported_after_30_seconds_once()
     {
         using var h = new HostRun();
-        var o = h.Play("lobby open", "nobody 7 777", "wait 29", "menu", "wait 2", "menu", "wait 60");
+        var o = h.Play("lobby open", "nobody 7 777", "join 4 Bob 222", "unrig 4", "wait 29", "menu", "wait 2", "menu", "wait 60");
         Assert.DoesNotContain("no body", HostRun.After(o, "lobby open").Split("> menu")[0]);
         Assert.Single(h.Lines(o, "[notification Warning] Player with no body: Player id 7 platform=777 has been in the lobby with no body for over 30 s"));
+        Assert.Single(h.Lines(o, "[notification Warning] Player with no body: Player id 4 platform=222 has been in the lobby with no body for over 30 s"));
         Assert.Contains("Player id 7 platform=777 has been in the lobby with no body", h.File("detections.log"));
     }
 
@@ -150,6 +151,10 @@ public class JobTests
         Assert.Contains("GhostBuster_Beacon at (11.00, 1.00, 10.00)", world);      // estimate from the moving prop
         Assert.Contains("Pillar at (11.00, 16.00, 10.00) scale (0.06, 15.00, 0.06) rgba(0.20, 0.90, 1.00, 1.00)", world);
         Assert.Contains("[teleport] local player to (11.00, 1.50, 10.00)", o);
+
+        // An ordinary last-seen spot (amber) that later leaks turns red.
+        o = h.Play(With(Lobby, new[] { "pelvis 4 0 -4096 0", "wait 1", "tag 4 v1:1", "pelvis 4 5 1 5", "wait 0.5", "world" }));
+        Assert.Contains("Pillar at (5.00, 16.00, 5.00) scale (0.06, 15.00, 0.06) rgba(1.00, 0.20, 0.20, 1.00)", HostRun.After(o, "world"));
     }
 
     [Fact]
