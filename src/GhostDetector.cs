@@ -442,9 +442,9 @@ internal static class GhostDetector
         // "WristHub.Invisibility".
         ReadWristHubTag(pid, out bool metaInvisible, out bool wristVoice);
 
-        bool mirroring = false, poseAway = false, bodyAbove = false, bodyBelow = false, poseBad = false;
+        bool parked = false, hasPose = false, hasBody = false, bodyBelow = false, poseBad = false;
         string poseWhy = null;
-        Vector3 lastOut = Vector3.zero, lastBelow = Vector3.zero;
+        Vector3 lastPose = Vector3.zero, lastBody = Vector3.zero;
         // Below-the-map results count only when the heuristic is on, the scene warm-up has passed,
         // and this player has been seen for more than eight seconds.
         bool checkBelow = useDeep && warm && (now - rec.FirstSeenAt) > HeuristicWarmup;
@@ -454,7 +454,7 @@ internal static class GhostDetector
         {
             // Each source is classified in order: non-finite, parked, out of bounds, plausible.
             // The last index is the physical pelvis when one was found. One parked source sets
-            // mirroring, whatever the others show.
+            // parked, whatever the others show.
             int n = CollectPositions(np);
             for (int i = 0; i < n; i++)
             {
@@ -462,7 +462,7 @@ internal static class GhostDetector
                 var p = phys ? _phys : _net[i];
                 if (!IsFinite(p)) { poseBad = true; continue; }
 
-                if (Near(p, ParkingSpot, tol)) { mirroring = true; continue; }
+                if (Near(p, ParkingSpot, tol)) { parked = true; continue; }
 
                 string ob = useDeep ? OutOfBounds(p, haveMe, me, deepY, skyY, far) : null;
                 if (ob != null)
@@ -470,18 +470,18 @@ internal static class GhostDetector
                     if (checkBelow) { bodyBelow = true; poseWhy = ob; }
                     continue;
                 }
-                // Only the first plausible physical position is kept, in lastBelow. Only the first
-                // plausible network position is kept, in lastOut.
-                if (phys) { if (!bodyAbove) { bodyAbove = true; lastBelow = p; } }
-                else if (!poseAway) { poseAway = true; lastOut = p; }
+                // Only the first plausible physical position is kept, in lastBody. Only the first
+                // plausible network position is kept, in lastPose.
+                if (phys) { if (!hasBody) { hasBody = true; lastBody = p; } }
+                else if (!hasPose) { hasPose = true; lastPose = p; }
             }
         }
 
         // an invalid position counts as out of bounds unless the player is parked
-        if (poseBad && useDeep && !mirroring) { bodyBelow = true; poseWhy = "invalid position (NaN/Infinity)"; }
+        if (poseBad && useDeep && !parked) { bodyBelow = true; poseWhy = "invalid position (NaN/Infinity)"; }
 
         // 4) record the effective signal and manage its state (with HYSTERESIS)
-        bool signal = mirroring || bodyBelow || metaInvisible;
+        bool signal = parked || bodyBelow || metaInvisible;
         // SignalSince marks the start of the current unbroken run of flagged scans and resets to
         // -1 on any clean scan. LastSignalAt is the latest flagged scan and drives the release
         // grace.
@@ -495,10 +495,10 @@ internal static class GhostDetector
             rec.SignalSince = -1f;
         }
 
-        rec.PoseSpoof = mirroring;
+        rec.PoseSpoof = parked;
         // A parked body takes precedence, so Underworld and its reason are cleared whenever
-        // mirroring is set.
-        rec.Underworld = bodyBelow && !mirroring;
+        // parked is set.
+        rec.Underworld = bodyBelow && !parked;
         rec.OobWhy = rec.Underworld ? poseWhy : null;
         rec.MetaInvisible = metaInvisible;
         rec.MetaVoice = wristVoice;
@@ -509,29 +509,29 @@ internal static class GhostDetector
             // The last-seen position is refreshed only from a clean scan, preferring a network
             // pose over the physical pelvis. The prop estimate is reset only for a player who is
             // not currently Hidden.
-            if (poseAway || bodyAbove)
+            if (hasPose || hasBody)
             {
-                rec.LastSeen = poseAway ? lastOut : lastBelow;
+                rec.LastSeen = hasPose ? lastPose : lastBody;
                 rec.LastSeenAt = now;
                 rec.HasLastSeen = true;
                 rec.LastSeenIsLeak = false;
                 if (!rec.Hidden) { rec.HasEstimate = false; rec.OwnedCount = 0; }
             }
         }
-        else if (metaInvisible && poseAway)
+        else if (metaInvisible && hasPose)
         {
             // With the WristHub tag set, a plausible network pose is still stored as last seen,
             // but marked as a leak.
-            rec.LastSeen = lastOut;
+            rec.LastSeen = lastPose;
             rec.LastSeenAt = now;
             rec.HasLastSeen = true;
             rec.LastSeenIsLeak = true;
         }
 
-        // The tag wins, then mirroring. For example, mirroring with PoseHoldSeconds 2 needs two
-        // seconds of continuous signal, a below-the-map body needs three, and a WristHub tag turns
-        // Hidden on in the same scan.
-        float launch = metaInvisible ? 0f : (mirroring ? hold : HeuristicHold);
+        // The tag wins, then a parked pose. For example, a parked pose with PoseHoldSeconds 2
+        // needs two seconds of continuous signal, a below-the-map body needs three, and a WristHub
+        // tag turns Hidden on in the same scan.
+        float launch = metaInvisible ? 0f : (parked ? hold : HeuristicHold);
         if (signal && (now - rec.SignalSince) >= launch)
         {
             if (!rec.Hidden)
@@ -613,14 +613,14 @@ internal static class GhostDetector
 
             // For example, "v2:3:x" leaves "3:x", and the part before the colon parses to 3,
             // giving invisible and voice. "v1:5" is rejected because 5 has bit 2 set, which
-            // BitRight covers.
+            // ReservedBits covers.
             string rest = tag.Substring(3);
             int colon = rest.IndexOf(':');
             byte bits;
             // byte.TryParse rejects non-numbers and values outside 0 to 255, leaving both flags
             // false.
             if (!byte.TryParse(colon < 0 ? rest : rest.Substring(0, colon), out bits)) return;
-            if ((bits & BitRight) != 0) return;     // reserved bits must be 0
+            if ((bits & ReservedBits) != 0) return;     // reserved bits must be 0
             invisible = (bits & BitInvisible) != 0;
             voice = (bits & BitVoice) != 0;
         }
@@ -628,7 +628,7 @@ internal static class GhostDetector
     }
 
     // flags of the WristHub tag
-    private const int BitRight = 252;
+    private const int ReservedBits = 252;
     private const int BitInvisible = 1;
     private const int BitVoice = 2;
 
