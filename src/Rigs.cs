@@ -139,16 +139,15 @@ namespace GhostBuster
             // The rig offsets are relative to the pelvis, so the whole figure is translated to the
             // anchor.
             Vector3 head  = pelvis + r.RigHead;
-            Vector3 lh    = pelvis + r.RigLeft;
-            Vector3 rh    = pelvis + r.RigRight;
-            Quaternion hr = r.RigHeadRot;
+            Vector3 handL = pelvis + r.RigLeft;
+            Vector3 handR = pelvis + r.RigRight;
 
             // Sideways body axis from the head rotation, flattened to the horizontal plane.
-            Vector3 forward = hr * Vector3.right;
-            forward.y = 0f;
+            Vector3 side = r.RigHeadRot * Vector3.right;
+            side.y = 0f;
             // A flattened axis shorter than 0.1 (head rolled nearly onto its side) falls back to
             // world X, so shoulders and hips still get a width.
-            if (forward.sqrMagnitude < 0.01f) forward = Vector3.right; else forward.Normalize();
+            if (side.sqrMagnitude < 0.01f) side = Vector3.right; else side.Normalize();
 
             Vector3 up    = Vector3.up;
 
@@ -156,12 +155,10 @@ namespace GhostBuster
             Vector3 shoulders = head - up * 0.14f;
             Vector3 spine     = Vector3.Lerp(pelvis, shoulders, 0.65f);
 
-            Vector3 handL    = lh;
-            Vector3 handR    = rh;
-            Vector3 shoulderL = shoulders - forward * 0.19f - up * 0.04f;
-            Vector3 shoulderR = shoulders + forward * 0.19f - up * 0.04f;
-            Vector3 hipL      = pelvis - forward * HeadRadius;
-            Vector3 hipR      = pelvis + forward * HeadRadius;
+            Vector3 shoulderL = shoulders - side * 0.19f - up * 0.04f;
+            Vector3 shoulderR = shoulders + side * 0.19f - up * 0.04f;
+            Vector3 hipL      = pelvis - side * HeadRadius;
+            Vector3 hipR      = pelvis + side * HeadRadius;
             // Leg length follows head height above the pelvis: a 0.6 m gap gives 0.75 m legs, 0.3
             // m gives 0.375 raised to 0.45, and 1 m gives 1.25 capped at 1.
             float lower       = Mathf.Clamp((head.y - pelvis.y) * 1.25f, 0.45f, 1f);
@@ -207,14 +204,14 @@ namespace GhostBuster
                 d.Body.endColor = col;
 
                 // Head ring, facing the local player's view.
-                Vector3 headRight; Vector3 up2 = Vector3.up;
-                headRight = Vector3.right;
+                Vector3 headRight = Vector3.right;
+                Vector3 headUp = Vector3.up;
                 try
                 {
                     // The ring is oriented by the local player's head so it faces the viewer; if
                     // BoneLib gives no head or throws, world right and up are used.
                     Transform h = BoneLib.Player.Head;
-                    if (h != null) { headRight = h.right; up2 = h.up; }
+                    if (h != null) { headRight = h.right; headUp = h.up; }
                 }
                 catch (System.Exception) { }
 
@@ -224,7 +221,7 @@ namespace GhostBuster
                     // With 20 segments each step is 18°, and i = 20 reaches 2π, landing back on
                     // the starting point.
                     float a = i / (float)HeadSegments * Mathf.PI * 2f;
-                    d.Head.SetPosition(i, head + (headRight * Mathf.Cos(a) + up2 * Mathf.Sin(a)) * HeadRadius);
+                    d.Head.SetPosition(i, head + (headRight * Mathf.Cos(a) + headUp * Mathf.Sin(a)) * HeadRadius);
                 }
                 d.Head.startColor = col;
                 d.Head.endColor = col;
@@ -241,7 +238,7 @@ namespace GhostBuster
             for (int i = 0; i < s.Length; i++) h = h * 31 + s[i];
             // Masking to the low 16 bits gives 0..65535 even if the hash has gone negative;
             // dividing by 65535 makes a hue in 0..1.
-            return Color.HSVToRGB(((h & 0xFFFF) / 65535f), 0.85f, 1f);
+            return Color.HSVToRGB((h & 0xFFFF) / 65535f, 0.85f, 1f);
         }
 
         private static RigDraw Create(GhostRecord r)
