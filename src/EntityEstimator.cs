@@ -85,9 +85,9 @@ internal static class EntityEstimator
 
                 var ext = _getExtender.Invoke(e, null) as LabFusion.Entities.IMarrowEntityExtender;
                 if (ext == null) continue;
-                var me = ext.MarrowEntity;               // MarrowEntity : Entity : Component
-                if (me == null) continue;
-                var p = me.transform.position;
+                var marrow = ext.MarrowEntity;           // MarrowEntity : Entity : Component
+                if (marrow == null) continue;
+                var p = marrow.transform.position;
                 if (float.IsNaN(p.x) || float.IsNaN(p.y) || float.IsNaN(p.z)) continue;
                 if (p.y < -200f) continue;
                 if (Mathf.Abs(p.y + 4096f) < 50f) continue;   // parking spot = not grabbed

@@ -70,14 +70,14 @@ namespace GhostBuster
         /// </summary>
         private static void TrimOldest()
         {
-            string older = null;
+            string oldestKey = null;
             DateTime oldest = DateTime.MaxValue;
             foreach (KeyValuePair<string, HistoryEntry> kv in _entries)
             {
                 if (kv.Value.State == HistoryState.Invisible) continue;
-                if (kv.Value.LastAt < oldest) { oldest = kv.Value.LastAt; older = kv.Key; }
+                if (kv.Value.LastAt < oldest) { oldest = kv.Value.LastAt; oldestKey = kv.Key; }
             }
-            if (older != null) _entries.Remove(older);
+            if (oldestKey != null) _entries.Remove(oldestKey);
         }
 
         /// <summary>

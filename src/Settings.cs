@@ -160,9 +160,9 @@ namespace GhostBuster
         {
             // Names come first, in HashSet order, then id entries; an empty display name is
             // written as "id:" plus the id with no "=".
-            var o = new List<string>(_friends);
-            foreach (var kv in _friendIds) o.Add("id:" + kv.Key + (kv.Value.Length > 0 ? "=" + kv.Value : ""));
-            Friends.Value = string.Join(",", o);
+            var entries = new List<string>(_friends);
+            foreach (var kv in _friendIds) entries.Add("id:" + kv.Key + (kv.Value.Length > 0 ? "=" + kv.Value : ""));
+            Friends.Value = string.Join(",", entries);
         }
 
         /// <summary>Is this player allowed? By platform id when we have one, otherwise by name.</summary>
