@@ -75,7 +75,7 @@ namespace GhostBuster
             }
 
             // Raw ignores the DebugLogging switch, so the header is always written.
-            Raw("==== GhostBuster 1.4.0 started " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " ====");
+            Raw("==== GhostBuster " + GhostBusterMod.Version + " started " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " ====");
             try
             {
                 Raw("MelonLoader " + typeof(MelonLoader.MelonMod).Assembly.GetName().Version + " | "

@@ -279,11 +279,9 @@ public sealed class GhostBusterMod : MelonMod
 
     internal static void SpawnTestGhost()
     {
-        const byte tid = TestPlayerId;
-
         // Start from a clean slate so the test is predictable.
-        if (GhostState.Get(tid) != null)
-            GhostState.RemoveRecord(tid);
+        if (GhostState.Get(TestPlayerId) != null)
+            GhostState.RemoveRecord(TestPlayerId);
 
         Transform head = null;
         try { head = Player.Head; }
@@ -297,7 +295,7 @@ public sealed class GhostBusterMod : MelonMod
         float now = Time.realtimeSinceStartup;
         var r = new GhostRecord
         {
-            Id = tid,
+            Id = TestPlayerId,
             Name = TestPlayerName,
             IsTest = true,
             TestExpiresAt = now + TestSeconds,
@@ -312,10 +310,10 @@ public sealed class GhostBusterMod : MelonMod
             TestCenter = ahead - new Vector3(2.5f, 0f, 0f),
             TestStart = now,
             HasEstimate = true,
-            EstimateLive = true,        // let the beacon show it as a head marker
+            EstimateLive = true,        // lets the rig outline be drawn solid at the estimate
             Estimate = ahead,
             EstimateAt = now,
-            // estimated body/rig with a waving hand, so the beacon's hand dot is visible
+            // estimated body/rig with a waving hand, so the rig outline shows it
             HasRig = true,
             RigHead = new Vector3(0f, 0.7f, 0f),
             RigLeft = new Vector3(-0.3f, 0.1f, 0.35f),
@@ -323,7 +321,7 @@ public sealed class GhostBusterMod : MelonMod
             RigHeadRot = Quaternion.identity,
             RigAt = now,
         };
-        GhostState.Records[tid] = r;
+        GhostState.Records[TestPlayerId] = r;
         GhostState.RaiseVanished(r);
     }
 
@@ -348,8 +346,8 @@ public sealed class GhostBusterMod : MelonMod
             GhostState.RemoveRecord(TestPlayerId);
     }
 
-    /// <summary>Orbits the test ghost and waves one hand on a sine wave, so the rig HUD,
-    /// telemetry swatch and the beacon hand dot all animate. Runs BEFORE Beacons.Update.</summary>
+    /// <summary>Orbits the test ghost and waves one hand on a sine wave, so the beacon and
+    /// the rig outline animate. Runs BEFORE Beacons.Update.</summary>
     private static void AnimateTest(float now)
     {
         var r = GhostState.Get(TestPlayerId);

@@ -36,7 +36,7 @@ namespace GhostBuster
         public bool PlatformWarned;       // platform ID unreadable this session, so warn once
         public string OobWhy;             // why the out-of-bounds check fired, for the menu info line
         public float QuietUntil;          // ignore the sequence while a scene load is running
-        public string ImpersonationFor;   // latched name: their origin was away while their real name was present
+        public string ImpersonationFor;   // latched name: the name already reported as an impersonation
 
         /// <summary>
         /// The flag HiddenCount and HiddenList filter on; GhostHistory.OnSeen also checks it before
