@@ -453,8 +453,8 @@ internal static class GhostDetector
         // physical pelvis, so a player who fakes one source but not another is seen
         {
             // Each source is classified in order: non-finite, parked, out of bounds, plausible.
-            // The last index is the physical pelvis when one was found. One parked source sets
-            // parked, whatever the others show.
+            // The last index is the physical pelvis when one was found. One parked source is
+            // enough for parked, whatever the others show.
             int n = CollectPositions(np);
             for (int i = 0; i < n; i++)
             {
